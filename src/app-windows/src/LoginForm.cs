@@ -469,6 +469,7 @@ namespace DalriBex.Catering
             AppState.Shop = shop;
             AppState.Device.ShopId = shop.Id;
             AppState.SaveDevice();
+            Api.LoadRegional();
             DialogResult = DialogResult.OK;
             Close();
         }

@@ -77,7 +77,7 @@ namespace DalriBex.Catering
                 {
                     querying = false;
                     if (done) return;
-                    if (r.State == Api.PayState.Success)
+                    if (r.State == Api.PayState.Done)
                     {
                         if (r.OrderSn.Length == 0) r.OrderSn = pending.OrderSn;
                         if (r.OutTradeNo.Length == 0) r.OutTradeNo = pending.OutTradeNo;
