@@ -25,25 +25,31 @@ namespace DalriBex.Catering
             Invalidate();
         }
 
-        /// <summary>Width that shows every chip.</summary>
+        /// <summary>Width that shows every chip in full.</summary>
         public int PreferredContentWidth()
         {
             int w = 0;
-            foreach (Rectangle r in Chips()) w = r.Right;
+            foreach (Rectangle r in Chips(false)) w = r.Right;
             return w;
         }
 
-        List<Rectangle> Chips()
+        /// <summary>The chips at their natural widths or, when those don't fit, shrunk to share the bar.</summary>
+        List<Rectangle> Chips(bool fit = true)
         {
+            var widths = new List<int>();
+            using (Font f = Theme.FontOf(10f, FontStyle.Bold))
+                foreach (KeyValuePair<string, string> it in items) widths.Add(TextRenderer.MeasureText(it.Value, f).Width + S(18));
+            int gap = S(6), total = 0;
+            foreach (int w in widths) total += w + gap;
+            float k = fit && total - gap > Width && total > 0 ? (float)(Width - gap * (widths.Count - 1)) / (total - gap * widths.Count) : 1f;
             var list = new List<Rectangle>();
             int x = 0, h = Math.Max(S(24), Height - 2);
-            using (Font f = Theme.FontOf(10.5f, FontStyle.Bold))
-                foreach (KeyValuePair<string, string> it in items)
-                {
-                    int w = TextRenderer.MeasureText(it.Value, f).Width + S(24);
-                    list.Add(new Rectangle(x, (Height - h) / 2, w, h));
-                    x += w + S(8);
-                }
+            foreach (int w in widths)
+            {
+                int cw = Math.Max(S(24), (int)(w * k));
+                list.Add(new Rectangle(x, (Height - h) / 2, cw, h));
+                x += cw + gap;
+            }
             return list;
         }
 
@@ -67,15 +73,19 @@ namespace DalriBex.Catering
             Graphics g = e.Graphics;
             g.Clear(Ui.BackOf(this));
             List<Rectangle> chips = Chips();
-            using (Font f = Theme.FontOf(10.5f, FontStyle.Bold))
+            using (Font f = Theme.FontOf(10f, FontStyle.Bold))
                 for (int i = 0; i < chips.Count; i++)
                 {
                     bool on = items[i].Key == selected;
                     Rectangle r = chips[i];
                     Theme.FillRound(g, on ? Theme.Blue : Theme.Card, on ? Theme.Blue : Theme.Line,
                         new RectangleF(r.X + 0.5f, r.Y + 0.5f, r.Width - 1, r.Height - 1), r.Height / 2f);
-                    Theme.Text(g, items[i].Value, f, on ? Color.White : Theme.Ink2, r,
-                        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    // A chip squeezed below its text's width gets a smaller face.
+                    int need = TextRenderer.MeasureText(items[i].Value, f).Width;
+                    float size = need <= r.Width - S(12) ? 10f : Math.Max(6.5f, 10f * (r.Width - S(12)) / need);
+                    using (Font small = Theme.FontOf(size, FontStyle.Bold))
+                        Theme.Text(g, items[i].Value, small, on ? Color.White : Theme.Ink2, Rectangle.Inflate(r, -S(4), 0),
+                            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
                 }
         }
     }

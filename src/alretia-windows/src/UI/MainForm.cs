@@ -263,6 +263,9 @@ namespace DalriBex.Catering
                 FormBorderStyle = FormBorderStyle.Sizable;
                 WindowState = FormWindowState.Maximized;
             }
+            // Mono's X11 forms ignore a maximize once shown: fill the screen by hand there.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Bounds = AppState.Device.FullScreen ? Screen.FromControl(this).Bounds : Screen.FromControl(this).WorkingArea;
             ResumeLayout();
         }
 
