@@ -198,6 +198,8 @@ namespace DalriBex.PlatformStub
                         if (Table(to) == null) throw new Refused("No such table");
                         if (OpenOn(to) != null) throw new Refused("That table is occupied");
                         s["table_id"] = to;
+                        s["table_name"] = Table(to)["name"];
+                        s["zone_name"] = seed["zones"].First(z => (long)z["id"] == (long)Table(to)["zone_id"])["name"];
                         return Ok(null);
                     }
                 case "/session/update-note":
@@ -477,6 +479,7 @@ namespace DalriBex.PlatformStub
                     no = type.ToUpperInvariant() + DateTime.Now.ToString("yyMMddHHmmss") + nextId++;
                     trades[no] = new JObject { ["out_trade_no"] = no, ["order_sn"] = "P" + no, ["session_id"] = s["session_id"],
                         ["pay_type"] = type, ["amount"] = Money(take), ["state"] = "USERPAYING", ["booked"] = false };
+                    Console.WriteLine("Trade " + no + " waits for the customer: POST /stub/customer?out_trade_no=" + no + "&action=pay|decline");
                     return new JObject { ["paying"] = true, ["out_trade_no"] = no, ["order_sn"] = "P" + no };
                 }
                 JObject trade;

@@ -43,7 +43,8 @@ namespace DalriBex.Catering
                 try { LptRaw.Write(printerName, b); } catch { }
                 return;
             }
-            Send(printerName, b);
+            // Like a queue that won't open: no winspool (Mono on Linux), no drawer to kick.
+            try { Send(printerName, b); } catch (DllNotFoundException) { }
         }
 
         public static void Send(string printerName, byte[] bytes)

@@ -77,7 +77,8 @@ namespace DalriBex.Catering
             y += 8;
 
             Section(Lang.L("电子秤", "電子磅", "Scale"));
-            scalePort = Combo(Lang.L("串口", "串口", "Serial port"), d.ScalePort, ports, 280, false);
+            // Typed as well as picked: Mono lists ports as /dev paths, and a COMn name is opened from the working folder.
+            scalePort = Combo(Lang.L("串口", "串口", "Serial port"), d.ScalePort, ports, 280, true);
             y += 52;
             baud = Combo(Lang.L("波特率", "波特率", "Baud rate"), d.ScaleBaud.ToString(CultureInfo.InvariantCulture),
                 new[] { "2400", "4800", "9600", "19200", "38400" }, 280, false);
