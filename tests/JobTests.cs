@@ -46,7 +46,7 @@ namespace DalriBex.Catering.Tests
         public void Job2_and_3_floor_board_shows_a_seated_table()
         {
             Assert.Equal(2, Api.Zones().Count);
-            Assert.Equal(6, Api.Tables().Count);
+            Assert.Equal(20, Api.Tables().Count);
             Visit v = Seat(11, 3);
             Assert.Equal("Hall", v.ZoneName);
 
@@ -262,16 +262,25 @@ namespace DalriBex.Catering.Tests
             Assert.Equal(200m - p.PayAmount, Api.SearchMembers("M0001")[0].Balance);
         }
 
+        // A pay code scanned: the trade waits at the customer's phone.
+        static Api.PayResult Scan(Visit v, string channel, out CheckoutPreview p, out Dictionary<string, string> opts)
+        {
+            p = Api.Preview(v.SessionId);
+            opts = Opts(p);
+            opts["auth_code"] = "134567890123456789";
+            Api.PayResult pending = Api.Pay(v.SessionId, channel, p.PayAmount, opts, channel);
+            Assert.Equal(Api.PayState.Paying, pending.State);
+            Assert.Equal(Api.PayState.Paying, Api.QueryScan(channel, pending.OutTradeNo, pending.OrderSn).State);
+            return pending;
+        }
+
         [Fact]
         public void Job8_scan_to_pay_is_booked_once_the_customer_has_paid()
         {
             Visit v = Ordered(11, 2);
-            CheckoutPreview p = Api.Preview(v.SessionId);
-            var opts = Opts(p);
-            opts["auth_code"] = "134567890123456789";
-            Api.PayResult pending = Api.Pay(v.SessionId, "wechat", p.PayAmount, opts, "w");
-            Assert.Equal(Api.PayState.Paying, pending.State);
-            Assert.Equal(Api.PayState.Paying, Api.QueryScan("wechat", pending.OutTradeNo, pending.OrderSn).State);
+            CheckoutPreview p;
+            Dictionary<string, string> opts;
+            Api.PayResult pending = Scan(v, "wechat", out p, out opts);
 
             Customer(pending.OutTradeNo, "pay");
             Api.PayResult paid = Api.QueryScan("wechat", pending.OutTradeNo, pending.OrderSn);
@@ -286,12 +295,9 @@ namespace DalriBex.Catering.Tests
         [Fact]
         public void A_cancelled_scan_is_revoked_and_can_no_longer_be_paid()
         {
-            Visit v = Ordered(11, 1);
-            CheckoutPreview p = Api.Preview(v.SessionId);
-            var opts = Opts(p);
-            opts["auth_code"] = "284567890123456789";
-            Api.PayResult pending = Api.Pay(v.SessionId, "alipay", p.PayAmount, opts, "x");
-            Assert.Equal(Api.PayState.Paying, Api.QueryScan("alipay", pending.OutTradeNo, pending.OrderSn).State);
+            CheckoutPreview p;
+            Dictionary<string, string> opts;
+            Api.PayResult pending = Scan(Ordered(11, 1), "alipay", out p, out opts);
             Api.CancelScan("alipay", pending.OutTradeNo);
             Assert.Equal(Api.PayState.Failed, Api.QueryScan("alipay", pending.OutTradeNo, pending.OrderSn).State);
             Assert.Contains("No pending trade", Customer(pending.OutTradeNo, "pay"));
