@@ -199,7 +199,7 @@ namespace DalriBex.PlatformStub
                         if (OpenOn(to) != null) throw new Refused("That table is occupied");
                         s["table_id"] = to;
                         s["table_name"] = Table(to)["name"];
-                        s["zone_name"] = seed["zones"].First(z => (long)z["id"] == (long)Table(to)["zone_id"])["name"];
+                        s["zone_name"] = ZoneOf(Table(to));
                         return Ok(null);
                     }
                 case "/session/update-note":
@@ -318,7 +318,7 @@ namespace DalriBex.PlatformStub
                     ["table_id"] = s["table_id"], ["session_id"] = s["session_id"], ["session_sn"] = s["session_sn"],
                     ["guest_count"] = s["guests"], ["guest_name"] = s["guest_name"], ["note"] = s["note"], ["opened_at"] = s["opened_at"],
                     ["elapsed_minutes"] = (int)(DateTime.Now - opened).TotalMinutes,
-                    ["total_amount"] = Money(ls.Where(l => !Void(l) && !Gift(l)).Sum(Amount)),
+                    ["total_amount"] = Money(SubTotal(s)),
                     ["order_line_count"] = ls.Count(l => !Void(l)),
                     ["unpaid_line_count"] = ls.Count(l => !Void(l) && !Gift(l) && !Paid(l)),
                     ["has_overdue_kitchen"] = ls.Any(l => !Void(l) && (long)l["delay_state"] == 2
@@ -340,7 +340,7 @@ namespace DalriBex.PlatformStub
             long guests = Long(b, "guests");
             if (guests <= 0) throw new Refused("Guest count must be at least 1");
             long id = nextId++;
-            string zone = (string)seed["zones"].First(z => (long)z["id"] == (long)table["zone_id"])["name"];
+            string zone = ZoneOf(table);
             var s = new JObject
             {
                 ["session_id"] = id, ["session_sn"] = "S" + DateTime.Now.ToString("yyMMdd") + id.ToString("0000"),
@@ -439,7 +439,7 @@ namespace DalriBex.PlatformStub
         JObject Preview(JObject s)
         {
             List<JObject> ls = LinesOf(s);
-            decimal sub = ls.Where(l => !Void(l) && !Gift(l)).Sum(Amount);
+            decimal sub = SubTotal(s);
             JObject member = MemberOf(s);
             decimal level = member == null ? 0 : Round(sub * Dec(member, "level_discount") / 100m);
             decimal net = Math.Max(0, sub - level);
@@ -462,7 +462,7 @@ namespace DalriBex.PlatformStub
             string type = Str(b, "pay_type");
             JObject method = seed["payment_methods"].Cast<JObject>().FirstOrDefault(m => (string)m["pay_type"] == type);
             if (method == null) throw new Refused("Unknown payment method " + type);
-            decimal sub = LinesOf(s).Where(l => !Void(l) && !Gift(l)).Sum(Amount);
+            decimal sub = SubTotal(s);
             decimal paid = Dec(s, "paid");
             decimal due = Math.Max(0, sub - Dec(b, "discount_amount") + Dec(b, "service_charge") + Dec(b, "tax_amount")
                 + Dec(b, "tip") - Dec(b, "round_waiver") - paid);
@@ -599,6 +599,10 @@ namespace DalriBex.PlatformStub
         JObject Session(long id) { return sessions.FirstOrDefault(s => (long)s["session_id"] == id); }
         JObject OpenOn(long tableId) { return sessions.FirstOrDefault(s => (long)s["table_id"] == tableId && (string)s["status"] == "open"); }
         List<JObject> LinesOf(JObject s) { return lines.Where(l => (long)l["session_id"] == (long)s["session_id"]).ToList(); }
+        string ZoneOf(JObject table) { return (string)seed["zones"].First(z => (long)z["id"] == (long)table["zone_id"])["name"]; }
+
+        // What the lines come to: void and comped lines cost nothing.
+        decimal SubTotal(JObject s) { return LinesOf(s).Where(l => !Void(l) && !Gift(l)).Sum(Amount); }
 
         JObject OpenSession(long id)
         {

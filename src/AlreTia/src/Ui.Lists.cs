@@ -160,9 +160,7 @@ namespace DalriBex.Catering
             g.Clear(BackColor);
             if (items.Count == 0)
             {
-                using (Font f = Theme.FontOf(10.5f))
-                    Theme.Text(g, Empty, f, Theme.Muted, new Rectangle(S(16), 0, ClientSize.Width - S(32), Math.Min(ClientSize.Height, S(120))),
-                        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+                PaintEmptyText(g, Empty, S(16));
                 return;
             }
             using (Font title = Theme.FontOf(11f, FontStyle.Bold))
@@ -237,9 +235,7 @@ namespace DalriBex.Catering
             g.Clear(BackColor);
             if (entries.Count == 0)
             {
-                using (Font f = Theme.FontOf(10.5f))
-                    Theme.Text(g, Empty, f, Theme.Muted, new Rectangle(0, 0, ClientSize.Width, Math.Min(ClientSize.Height, S(120))),
-                        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+                PaintEmptyText(g, Empty, 0);
                 return;
             }
             int w = ClientSize.Width - 8, y = -offset;
