@@ -41,11 +41,12 @@ namespace DalriBex.Catering
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             };
 
-            Lang.Use(AppState.Device.Language);
-
             // Log out returns here for a new login; closing the login exits.
             do
             {
+                // A size or language changed in Settings applies from this sign-in on.
+                Lang.Use(AppState.Device.Language);
+                AppState.UiScale = AppState.Device.UiScale;
                 AppState.LogoutRequested = false;
                 using (var login = new LoginForm())
                 {
