@@ -59,6 +59,28 @@ namespace DalriBex.Catering.Tests
         }
     }
 
+    public class Lists
+    {
+        [Fact]
+        public void The_store_picked_while_the_list_is_hidden_is_in_view_once_it_is_sized()
+        {
+            AppState.UiScale = 1f;
+            using (var list = new RowList { Visible = false })
+            {
+                list.SetItems(new List<RowItem> { new RowItem { Title = "Harbour Kitchen" }, new RowItem { Title = "Harbour Kitchen Kowloon" } });
+                list.MoveBy(1);
+                list.Visible = true;
+                list.SetBounds(0, 0, 400, 122);   // as LoginForm lays out two stores
+                using (var bmp = new Bitmap(400, 122))
+                {
+                    list.DrawToBitmap(bmp, new Rectangle(0, 0, 400, 122));
+                    Assert.Equal(Theme.Card.ToArgb(), bmp.GetPixel(1, 30).ToArgb());
+                    Assert.Equal(Theme.Blue.ToArgb(), bmp.GetPixel(1, 90).ToArgb());   // the second row's selection bar
+                }
+            }
+        }
+    }
+
     public class DeviceFile
     {
         [Fact]

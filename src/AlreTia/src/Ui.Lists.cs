@@ -142,6 +142,13 @@ namespace DalriBex.Catering
             if (changed && SelectionChanged != null) SelectionChanged();
         }
 
+        // Rows picked while the list was hidden and 0 px tall are scrolled against that height.
+        protected override void OnResize(EventArgs e)
+        {
+            base.OnResize(e);
+            if (index >= 0) Reveal(index * RowH, (index + 1) * RowH);
+        }
+
         protected override void Tap(Point p)
         {
             int i = p.Y / Math.Max(1, RowH);
