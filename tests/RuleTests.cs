@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -40,6 +41,27 @@ namespace DalriBex.Catering.Tests
                 Assert.True(held.Height > fired.Height);
                 Assert.Equal(Color.Black.ToArgb(), held.GetPixel(20, 16).ToArgb());    // the HOLD band
                 Assert.Equal(Color.White.ToArgb(), fired.GetPixel(20, 16).ToArgb());
+            }
+        }
+
+        [Fact]
+        public void A_value_too_wide_to_sit_beside_its_key_goes_under_it()
+        {
+            Lang.Use(Lang.En);
+            AppState.Device = new DeviceConfig { PaperWidth = 58 };
+            TicketDoc d = Doc(1);
+            using (Bitmap without = Tickets.Draw(d))
+            {
+                d.Member = Tickets.MemberText(Member.From(JObject.Parse("{id:1,name:'Chris Wong',phone:'91234567',level_name:'Gold'}")));
+                using (Bitmap with = Tickets.Draw(d))
+                {
+                    int top = 0;   // the member line's first row: above it the two tickets are the same
+                    while (Enumerable.Range(0, with.Width).All(x => with.GetPixel(x, top) == without.GetPixel(x, top))) top++;
+                    for (int y = top; y < top + 16; y++)
+                        for (int x = with.Width / 3; x < with.Width; x++)
+                            Assert.Equal(Color.White.ToArgb(), with.GetPixel(x, y).ToArgb());   // nothing beside "Member"
+                    Assert.True(with.Height - without.Height > 40);   // key and value take a line each
+                }
             }
         }
 

@@ -181,7 +181,7 @@ namespace DalriBex.Catering
                 }
             }
 
-            /// <summary>Left text wrapped beside a right-aligned value.</summary>
+            /// <summary>Left text wrapped beside a right-aligned value; a value too wide to sit beside it goes under it.</summary>
             public void Pair(string left, string right, int px, FontStyle style = FontStyle.Regular)
             {
                 using (Font f = F(px, style))
@@ -190,12 +190,13 @@ namespace DalriBex.Catering
                     float rw = g.MeasureString(right ?? "", f).Width;
                     int lw = Math.Max(width / 3, width - (int)rw - 12);
                     SizeF need = g.MeasureString(left ?? "", f, lw);
+                    float vy = need.Width + 12 + (int)rw > width ? Y + need.Height : Y;
                     if (Draw)
                     {
                         g.DrawString(left ?? "", f, Brushes.Black, new RectangleF(Margin, Y, lw, need.Height + 2));
-                        g.DrawString(right ?? "", f, Brushes.Black, new RectangleF(Margin, Y, width, f.Height + 2), fmt);
+                        g.DrawString(right ?? "", f, Brushes.Black, new RectangleF(Margin, vy, width, f.Height + 2), fmt);
                     }
-                    Y += (int)Math.Ceiling(Math.Max(need.Height, f.Height)) + 4;
+                    Y = (int)Math.Ceiling(Math.Max(Y + need.Height, vy + f.Height)) + 4;
                 }
             }
 
