@@ -35,6 +35,7 @@ namespace DalriBex.PlatformStub
         readonly Dictionary<string, JObject> trades = new Dictionary<string, JObject>();
         readonly Dictionary<string, JObject> seen = new Dictionary<string, JObject>();
         long nextId = 1;
+        int places = 2;   // the decimal places of the calling shop's currency
 
         public static void Main(string[] args)
         {
@@ -128,6 +129,7 @@ namespace DalriBex.PlatformStub
             if (path == cat + "/auth/login") return Login(b);
             JObject user;
             if (string.IsNullOrEmpty(token) || !tokens.TryGetValue(token, out user)) return new JObject { ["code"] = 2, ["msg"] = "" };
+            places = (int)Regional(b)["decimal_places"];
             try
             {
                 if (path.StartsWith(cat)) return Catering(path.Substring(cat.Length), b, site);
@@ -160,13 +162,19 @@ namespace DalriBex.PlatformStub
 
         // ---------------------------------------------------------------- catering
 
+        // The shop's currency settings; a call names its shop by id, or by uid for the retail calls.
+        JToken Regional(JObject b)
+        {
+            JObject shop = seed["shops"].Cast<JObject>().FirstOrDefault(s => Str(s, "id") == Str(b, "shop_id") || Str(s, "shopuid") == Str(b, "shop_id"));
+            return (shop != null ? shop["regional"] : null) ?? seed["regional"];
+        }
+
         JObject Catering(string p, JObject b, string site)
         {
             switch (p)
             {
                 case "/shop/regional-settings":
-                    JObject shop = seed["shops"].Cast<JObject>().FirstOrDefault(s => (long)s["id"] == Long(b, "shop_id"));
-                    return Ok((shop != null ? shop["regional"] : null) ?? seed["regional"]);
+                    return Ok(Regional(b));
                 case "/shop/operation-mode": return Ok(new JObject { ["tip_enabled"] = seed["tip_enabled"] });
                 case "/shop/void-reasons": return Ok(new JObject { ["reasons"] = seed["void_reasons"] });
                 case "/reserve/listnone": return Ok(new JArray(seed["labels"].Select(l => new JObject { ["name"] = l })));
@@ -409,7 +417,7 @@ namespace DalriBex.PlatformStub
                     ["kitchen_status"] = 0, ["remarks"] = Str(row, "remarks"), ["remark_tags"] = row["nonejson"] ?? new JArray(),
                     ["ordered_at"] = Now(), ["make_started_at"] = "", ["make_ended_at"] = "", ["abnormal"] = "",
                     ["delay_state"] = Long(row, "delay_state") == 1 ? 1 : 2, ["line_status"] = 0,
-                    ["pay_price"] = weighed ? Money(Math.Round(basePrice * grams / GramsPer(unit), 2, MidpointRounding.AwayFromZero) + extra) : "",
+                    ["pay_price"] = weighed ? Money(Round(basePrice * grams / GramsPer(unit)) + extra) : "",
                     ["chestatus"] = 1, ["urgent"] = Long(row, "urgent") == 1 ? 1 : 0, ["classification_id"] = d["flid"] ?? 0,
                     ["goods_weight"] = weighed ? grams.ToString() : "", ["weight_unit"] = weighed ? unit : "",
                     ["weight_qty"] = weighed ? Str(row, "weight_qty") : "", ["spec_summary"] = string.Join(" ", names)
@@ -645,7 +653,7 @@ namespace DalriBex.PlatformStub
         static string Str(JObject o, string k) { JToken v = o[k]; return v == null || v.Type == JTokenType.Null ? "" : v.ToString().Trim(); }
         static long Long(JObject o, string k) { decimal d; return decimal.TryParse(Str(o, k), NumberStyles.Number, CultureInfo.InvariantCulture, out d) ? (long)d : 0; }
         static decimal Dec(JObject o, string k) { decimal d; return decimal.TryParse(Str(o, k), NumberStyles.Number, CultureInfo.InvariantCulture, out d) ? d : 0; }
-        static decimal Round(decimal v) { return Math.Round(v, 2, MidpointRounding.AwayFromZero); }
-        static string Money(decimal v) { return Round(v).ToString("0.00", CultureInfo.InvariantCulture); }
+        decimal Round(decimal v) { return Math.Round(v, places, MidpointRounding.AwayFromZero); }
+        string Money(decimal v) { return Round(v).ToString("0.00", CultureInfo.InvariantCulture); }
     }
 }

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace DalriBex.Catering.Tests
@@ -301,6 +303,41 @@ namespace DalriBex.Catering.Tests
             Api.CancelScan("alipay", pending.OutTradeNo);
             Assert.Equal(Api.PayState.Failed, Api.QueryScan("alipay", pending.OutTradeNo, pending.OrderSn).State);
             Assert.Contains("No pending trade", Customer(pending.OutTradeNo, "pay"));
+        }
+    }
+
+    public class OneDecimalCheckout : Platform
+    {
+        public OneDecimalCheckout() : base("manager", "manager123") { Lang.Use(Lang.En); }
+
+        static IEnumerable<string> Texts(Control c)
+        {
+            yield return c.Text;
+            foreach (Control k in c.Controls) foreach (string t in Texts(k)) yield return t;
+        }
+
+        [Fact]
+        public void A_bill_in_a_one_decimal_currency_is_offered_at_exactly_its_amount_due()
+        {
+            AppState.Shop = AppState.Shops[1];   // Harbour Kitchen Kowloon, HK$ to one place
+            Api.LoadRegional();
+            Visit v = Seat(11);
+            MenuCache.Load();
+            Api.AddOrder(v, new List<CartItem> { CartMath.Build(DishOf(1001), null, null, 1, 0, "pcs", null, ""),
+                CartMath.Build(DishOf(2001), null, null, 1, 0, "pcs", null, "") }, false, "hk");
+            v.Member = Api.BindMember(v.SessionId, Api.SearchMembers("912")[0]);
+            using (var form = new Form { Width = 1366, Height = 768 })
+            {
+                var view = new CheckoutView(null) { Dock = DockStyle.Fill };
+                form.Controls.Add(view);
+                form.Show();
+                view.Open(v);
+                view.Activate();
+                for (int i = 0; i < 500 && !Texts(view).Any(t => t.StartsWith("Take HK$")); i++) { Application.DoEvents(); Thread.Sleep(10); }
+                // 12.50 - 1.30 member + 1.10 service + 0.60 tax, and the received box holds just that
+                Assert.Contains("Take HK$12.9", Texts(view));
+                Assert.DoesNotContain(Texts(view), t => t.StartsWith("Partial") || t.StartsWith("Change"));
+            }
         }
     }
 

@@ -514,7 +514,7 @@ namespace DalriBex.Catering
   {
    if (!silent && pct == presetPct && pct != 0m) pct = 0m;
    presetPct = pct;
-   manualDiscount = pct <= 0m ? 0m : Math.Round(Sub * pct / 100m, 2, MidpointRounding.AwayFromZero);
+   manualDiscount = pct <= 0m ? 0m : Money.Round(Sub * pct / 100m);
    foreach (KeyValuePair<FlatButton, decimal> p in presetButtons) p.Key.Selected = p.Value == presetPct;
    RecalcFees();
    if (!silent)
@@ -535,8 +535,8 @@ namespace DalriBex.Catering
    }
    decimal net = Math.Max(0m, Sub - Discount);
    decimal taxable = Math.Max(0m, net - TaxExempt);
-   service = Math.Round(net * preview.ServiceRate / 100m, 2, MidpointRounding.AwayFromZero);
-   tax = Math.Round(taxable * preview.TaxRate / 100m, 2, MidpointRounding.AwayFromZero);
+   service = Money.Round(net * preview.ServiceRate / 100m);
+   tax = Money.Round(taxable * preview.TaxRate / 100m);
   }
 
   void SyncReceived(bool force = false)
