@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -64,6 +67,21 @@ namespace DalriBex.Catering.Tests
         {
             Seat(12);
             Assert.Contains("occupied", Assert.Throws<ApiException>(() => Seat(12)).Message);
+        }
+
+        [Fact]
+        public void The_timed_refresh_leaves_the_floor_on_its_page()
+        {
+            MainForm main = Window();
+            Label page = Field<Label>(main.Floor, "pageLabel");
+            Until(() => page.Text.Length > 0);
+            FlatButton next = Field<FlatButton>(main.Floor, "pageNext");
+            Assert.True(next.Enabled);
+            next.PerformClick();
+            Assert.StartsWith("2 /", page.Text);
+            Call(main.Floor, "Load", true);   // the 15 s timer's tick
+            Until(() => !Field<bool>(main.Floor, "loading"));
+            Assert.StartsWith("2 /", page.Text);
         }
     }
 
@@ -145,6 +163,35 @@ namespace DalriBex.Catering.Tests
             Api.FireAllHold(v.SessionId);
             Assert.DoesNotContain(Api.OrderLines(v.SessionId), l => l.Hold);
             Assert.Contains("void", Assert.Throws<ApiException>(() => Api.VoidLine(lines[0].Id, "")).Message);
+        }
+
+        [Fact]
+        public void A_dish_tapped_while_a_send_is_on_its_way_waits_for_the_next_send()
+        {
+            Visit v = Seat(11);
+            MenuCache.Load();
+            MainForm main = Window();
+            main.ShowOrder(v);
+            Call(main.Order, "OnDish", DishOf(1001));
+            Call(main.Order, "Send", false);
+            for (int i = 0; i < 500 && Api.OrderLines(v.SessionId).Count == 0; i++) Thread.Sleep(10);
+            Call(main.Order, "OnDish", DishOf(1001));   // the platform has the order; its reply is not handled yet
+            Until(() => !Field<bool>(main.Order, "sending"));
+            Assert.Equal(1, Assert.Single(Api.OrderLines(v.SessionId)).Qty);
+            Assert.Equal(1, Assert.Single(Field<List<CartItem>>(main.Order, "cart")).Qty);
+        }
+
+        [Fact]
+        public void A_table_opened_while_the_last_ones_lines_load_shows_its_own()
+        {
+            Visit a = Seat(11), b = Seat(12);
+            MenuCache.Load();
+            Api.AddOrder(b, new List<CartItem> { CartMath.Build(DishOf(1001), null, null, 2, 0, "pcs", null, "") }, false, "b");
+            MainForm main = Window();
+            main.ShowOrder(a);
+            main.ShowOrder(b);   // before A1's lines are back
+            Until(() => Field<List<OrderLine>>(main.Order, "lines").Count > 0);
+            Assert.Equal(17m, Assert.Single(Field<List<OrderLine>>(main.Order, "lines")).Amount);
         }
     }
 
@@ -361,6 +408,25 @@ namespace DalriBex.Catering.Tests
             Assert.Equal("12.5 kg", Weights.Format(Api.ProductStatistics(1, 12, 3, "normal").Rows.Find(r => r.Id == fish.Id).Vendibility, fish.Unit));
             Assert.True(Api.Dishes().Find(d => d.Id == 2001).SoldOut);
         }
+
+        [Fact]
+        public void The_category_picked_last_is_the_one_shown_and_old_cards_are_let_go()
+        {
+            MainForm main = Window();
+            main.ShowInventory();
+            List<ProductStockRow> rows = Field<List<ProductStockRow>>(main.Inventory, "rows");
+            Until(() => rows.Count == 7 && Field<List<Category>>(main.Inventory, "categories").Count > 0);
+            Control card = Field<Panel>(main.Inventory, "gridHost").Controls[0];
+            ChipBar cats = Field<ChipBar>(main.Inventory, "cats");
+            Tap(cats, 1);   // Mains
+            Tap(cats, 2);   // then Drinks, before Mains is back
+            Func<string> shown = () => string.Join(",", rows.ConvertAll(r => r.Name));
+            Until(() => shown() == "Lemon tea,Milk tea");
+            Thread.Sleep(200);
+            Application.DoEvents();
+            Assert.Equal("Lemon tea,Milk tea", shown());
+            Assert.True(card.IsDisposed);
+        }
     }
 
     public class Session : Platform
@@ -397,6 +463,39 @@ namespace DalriBex.Catering.Tests
             Assert.Equal(64, img.Width);
             Assert.Same(img, ImageCache.Get(url, null));
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(AppState.Dir, "images")));
+        }
+
+        [Fact]
+        public void A_photo_whose_download_broke_off_is_fetched_again()
+        {
+            byte[] png;
+            using (var bmp = new Bitmap(8, 8))
+            using (var mem = new MemoryStream()) { bmp.Save(mem, System.Drawing.Imaging.ImageFormat.Png); png = mem.ToArray(); }
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    for (int n = 0; n < 2; n++)
+                        using (TcpClient c = listener.AcceptTcpClient())
+                        using (NetworkStream s = c.GetStream())
+                        {
+                            var head = new StringBuilder();
+                            while (!head.ToString().EndsWith("\r\n\r\n")) head.Append((char)s.ReadByte());
+                            byte[] h = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + png.Length + "\r\nConnection: close\r\n\r\n");
+                            s.Write(h, 0, h.Length);
+                            s.Write(png, 0, n == 0 ? png.Length / 2 : png.Length);   // the first connection drops halfway
+                        }
+                }
+                catch (SocketException) { }   // stopped
+            }) { IsBackground = true }.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/broken.png";
+            Image img = null;
+            for (int i = 0; i < 50 && img == null; i++) { img = ImageCache.Get(url, null); Thread.Sleep(100); }
+            listener.Stop();
+            Assert.NotNull(img);
+            Assert.Equal(8, img.Width);
         }
     }
 }

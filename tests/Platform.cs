@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using DalriBex.PlatformStub;
 using Xunit;
 
@@ -44,6 +49,40 @@ namespace DalriBex.Catering.Tests
 
         internal static Dish DishOf(long id) { return MenuCache.Dishes.Find(d => d.Id == id); }
 
-        public void Dispose() { Stub.Stop(); }
+        readonly List<Form> windows = new List<Form>();
+
+        /// <summary>The main window as Program.Run opens it after sign-in.</summary>
+        internal MainForm Window()
+        {
+            Lang.Use(Lang.En);
+            var main = new MainForm();
+            windows.Add(main);
+            main.Show();
+            Until(() => main.Floor.Visible);
+            return main;
+        }
+
+        /// <summary>Lets the window handle its events until <paramref name="done"/> holds, five seconds at most.</summary>
+        internal static void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 500 && !done(); i++) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
+        const BindingFlags Inside = BindingFlags.NonPublic | BindingFlags.Instance;
+        internal static T Field<T>(object o, string name) { return (T)o.GetType().GetField(name, Inside).GetValue(o); }
+        internal static void Call(object o, string name, params object[] args) { o.GetType().GetMethod(name, Inside).Invoke(o, args); }
+
+        /// <summary>A finger on chip <paramref name="index"/> of a chip bar.</summary>
+        internal static void Tap(ChipBar bar, int index)
+        {
+            Rectangle r = ((List<Rectangle>)typeof(ChipBar).GetMethod("Chips", Inside).Invoke(bar, new object[] { true }))[index];
+            Call(bar, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0));
+        }
+
+        public void Dispose()
+        {
+            foreach (Form f in windows) f.Dispose();
+            Stub.Stop();
+        }
     }
 }

@@ -293,6 +293,7 @@ namespace DalriBex.Catering {
         public decimal LineTotal { get { return Weighted ? Price : Price * Qty; } }
         public JObject Spec;
         public Dish Dish;
+        public CartItem Copy() { return (CartItem)MemberwiseClone(); }
     }
 
     /// <summary>A line that exists server-side.</summary>

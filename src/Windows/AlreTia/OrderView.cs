@@ -386,7 +386,7 @@ namespace DalriBex.Catering
             Bg.Run<List<OrderLine>>(this, delegate { return Api.OrderLines(sid); }, delegate(List<OrderLine> list)
             {
                 loadingLines = false;
-                if (visit == null || visit.SessionId != sid) return;
+                if (visit == null || visit.SessionId != sid) { LoadLines(); return; }   // another table opened meanwhile: load its lines now
                 lines = list;
                 doneList.SetItems(lines);
                 UpdateTotals();
@@ -611,7 +611,9 @@ namespace DalriBex.Catering
             // Keep the key until a send succeeds, so a retried attempt cannot fire twice.
             if (sendKey == null) sendKey = Guid.NewGuid().ToString("N");
             string key = sendKey;
-            List<CartItem> batch = new List<CartItem>(cart);
+            // The send carries copies: taps and steps while it is on its way stay in the cart for the next one.
+            List<CartItem> sent = new List<CartItem>(cart);
+            List<CartItem> batch = sent.ConvertAll<CartItem>(delegate(CartItem i) { return i.Copy(); });
             Visit v = visit;
             sending = true;
             RefreshCart(null);
@@ -620,7 +622,11 @@ namespace DalriBex.Catering
             Bg.Run(this, delegate { Api.AddOrder(v, batch, hold, key); }, delegate
             {
                 sending = false;
-                foreach (CartItem item in batch) cart.Remove(item);
+                for (int i = 0; i < sent.Count; i++)
+                {
+                    sent[i].Qty -= batch[i].Qty;
+                    if (sent[i].Qty <= 0) cart.Remove(sent[i]);
+                }
                 sendKey = null;
                 drafts.Remove(v.SessionId);
                 RefreshCart(null);

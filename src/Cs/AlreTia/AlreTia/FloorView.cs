@@ -153,13 +153,13 @@ namespace DalriBex.Catering
                 tables = (List<TableInfo>)r[1];
                 board = (Dictionary<long, TableBoard>)r[2];
                 completed = (int)r[3];
-                Apply();
+                Apply(quiet);
             }, delegate(Exception ex) { loading = false; main.SetRefreshEnabled(true); if (!quiet) main.Fail(ex); });
         }
 
         static bool Busy(TableBoard b) { return b != null && b.SessionId > 0; }
 
-        void Apply()
+        void Apply(bool keepPage = false)
         {
             int busy = 0, free = 0, bill = 0;
             foreach (TableInfo t in tables)
@@ -207,7 +207,7 @@ namespace DalriBex.Catering
                 cards.Add(new TableCard { Table = t, Board = busyNow ? b : null, Zone = zn ?? "" });
             }
             filtered.Clear(); filtered.AddRange(cards);
-            tablePage = 1;
+            if (!keepPage) tablePage = 1;   // a background refresh leaves the cashier on the page they are on
             ShowTablePage();
         }
 

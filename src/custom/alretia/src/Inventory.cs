@@ -31,7 +31,7 @@ namespace DalriBex.Catering
         private int totalPage = 1;
         private int totalCount;
         private int pageStrip = 12;
-        private bool loading;
+        private int loadSeq;
         private long busyId;
 
         private int cardW;
@@ -146,8 +146,7 @@ namespace DalriBex.Catering
 
         private void Load(bool quiet)
         {
-            if (loading) return;
-            loading = true;
+            int my = ++loadSeq;   // the newest filter or page wins: an older reply is dropped
             if (!quiet) sumLabel.Text = Lang.L("正在读取…", "正在讀取…", "Loading…");
             long cat = 0;
             long.TryParse(categoryId, out cat);
@@ -157,7 +156,7 @@ namespace DalriBex.Catering
             Bg.Run(this, () => Api.ProductStatistics(pg, strip, cat, st),
                 delegate(ProductStatisticsPage result)
             {
-                loading = false;
+                if (my != loadSeq) return;
                 rows.Clear();
                 rows.AddRange(result.Rows);
                 page = result.Page > 0 ? result.Page : pg;
@@ -168,7 +167,7 @@ namespace DalriBex.Catering
                 UpdatePager();
             }, delegate(Exception ex)
             {
-                loading = false;
+                if (my != loadSeq) return;
                 main.Fail(ex);
                 sumLabel.Text = "";
             });
@@ -228,7 +227,7 @@ namespace DalriBex.Catering
         private void RebuildCards()
         {
             gridHost.SuspendLayout();
-            gridHost.Controls.Clear();
+            while (gridHost.Controls.Count > 0) gridHost.Controls[0].Dispose();   // disposing takes each card off the grid
             List<ProductStockRow> shown = FilteredRows();
             if (shown.Count == 0)
             {
