@@ -158,7 +158,7 @@ namespace DalriBex.Catering
             string path = Path.Combine(Dir, name);
             if (!File.Exists(path)) { return null; }
             try { return JsonConvert.DeserializeObject<T>(File.ReadAllText(path)); }
-            catch { return null; }
+            catch (Exception ex) { Log(name + " unreadable, defaults used: " + ex.Message); return null; }
         }
 
         public static void Write(string name, object value)
@@ -167,8 +167,8 @@ namespace DalriBex.Catering
             string path = Path.Combine(Dir, name);
             string tmp = path + ".tmp";
             File.WriteAllText(tmp, JsonConvert.SerializeObject(value, Formatting.Indented));
-            if (File.Exists(path)) { File.Delete(path); }
-            File.Move(tmp, path);
+            if (File.Exists(path)) { File.Replace(tmp, path, null); }
+            else { File.Move(tmp, path); }
         }
 
         public static void Log(string line)

@@ -37,7 +37,7 @@ namespace DalriBex.Catering
         public static Image ColorLogo()
         {
             if (colorCached != null) { return colorCached; }
-            colorCached = CropOpaque(LoadRaw("brand.dalribex-color.png"), skipWhite: true);
+            using (Image raw = LoadRaw("brand.dalribex-color.png")) { colorCached = CropOpaque(raw, skipWhite: true); }
             return colorCached;
         }
 
@@ -45,7 +45,7 @@ namespace DalriBex.Catering
         public static Image WhiteLogo()
         {
             if (whiteCached != null) { return whiteCached; }
-            whiteCached = CropOpaque(LoadRaw("brand.dalribex-white.png"), skipWhite: false);
+            using (Image raw = LoadRaw("brand.dalribex-white.png")) { whiteCached = CropOpaque(raw, skipWhite: false); }
             return whiteCached;
         }
 
@@ -58,7 +58,7 @@ namespace DalriBex.Catering
                 if (stream == null) { stream = asm.GetManifestResourceStream("brand.posvoxlogo.png"); }
                 if (stream == null) { return null; }
                 var mem = new System.IO.MemoryStream();
-                stream.CopyTo(mem);
+                using (stream) { stream.CopyTo(mem); }
                 mem.Position = 0;
                 return Image.FromStream(mem);
             }

@@ -491,9 +491,15 @@ namespace DalriBex.Catering
 
         readonly ContextMenuStrip menu = new ContextMenuStrip();
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) menu.Dispose();
+            base.Dispose(disposing);
+        }
+
         public void RebuildMenu()
         {
-            menu.Items.Clear();
+            while (menu.Items.Count > 0) menu.Items[0].Dispose();   // disposing takes each item off the menu
             List<SavedLogin> logins = AppState.Device.SavedLogins;
             if (logins == null || logins.Count == 0) { drop.Enabled = false; return; }
 

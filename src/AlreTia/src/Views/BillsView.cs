@@ -209,7 +209,7 @@ namespace DalriBex.Catering
             printBtn.Enabled = false;
             detailMetrics.Clear();
             detail.Clear();
-            if (row == null) { return; }
+            if (row == null) { detailSeq++; return; }   // a reply still on its way is for a bill no longer listed
             var picked = (CompletedBill)row.Tag;
             int my = ++detailSeq;
             detail.Empty = Lang.L("正在读取明细…", "正在讀取明細…", "Loading details…");

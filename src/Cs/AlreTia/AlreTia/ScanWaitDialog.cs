@@ -358,10 +358,13 @@ namespace DalriBex.Catering
             if (!decimal.TryParse(m.Value.Replace(" ", "").Replace("+", ""),
                 System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value)) return false;
             if (value < -99 || value > 99999) return false;
-            if (Grams.IsMatch(line) && !Kilo.IsMatch(line)) value /= 1000m;
+            bool grams = Grams.IsMatch(line) && !Kilo.IsMatch(line);
+            if (grams) value /= 1000m;
             weight = value.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
             System.Text.RegularExpressions.Match tm = TareMark.Match(line);
             if (tm.Success) tare = tm.Groups[1].Value;
+            if (tm.Success && grams)   // tare in kilograms too
+                tare = (decimal.Parse(tare, System.Globalization.CultureInfo.InvariantCulture) / 1000m).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
             return true;
         }
     }
