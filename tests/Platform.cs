@@ -59,6 +59,7 @@ namespace DalriBex.Catering.Tests
             windows.Add(main);
             main.Show();
             Until(() => main.Floor.Visible);
+            main.Bounds = new Rectangle(0, 0, 1366, 768);   // the README start's screen, whatever this display is
             return main;
         }
 
