@@ -380,7 +380,7 @@ namespace DalriBex.Catering.Tests
                 form.Show();
                 view.Open(v);
                 view.Activate();
-                for (int i = 0; i < 500 && !Texts(view).Any(t => t.StartsWith("Take HK$")); i++) { Application.DoEvents(); Thread.Sleep(10); }
+                Until(() => Texts(view).Any(t => t.StartsWith("Take HK$")));
                 // 12.50 - 1.30 member + 1.10 service + 0.60 tax, and the received box holds just that
                 Assert.Contains("Take HK$12.9", Texts(view));
                 Assert.DoesNotContain(Texts(view), t => t.StartsWith("Partial") || t.StartsWith("Change"));

@@ -50,16 +50,17 @@ namespace DalriBex.Catering
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                     req.Timeout = 8000;
                     req.Method = "GET";
+                    string part = path + ".part";
                     using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                     using (Stream stream = resp.GetResponseStream())
-                    using (FileStream file = System.IO.File.Create(path + ".part"))
+                    using (FileStream file = System.IO.File.Create(part))
                     {
                         byte[] buffer = new byte[8192];
                         int n;
                         while (stream != null && (n = stream.Read(buffer, 0, buffer.Length)) > 0) file.Write(buffer, 0, n);
                         if (resp.ContentLength >= 0 && file.Length != resp.ContentLength) throw new IOException("download broke off");
                     }
-                    System.IO.File.Move(path + ".part", path);   // only a whole download takes the cache's name
+                    System.IO.File.Move(part, path);   // only a whole download takes the cache's name
                     if (refresh != null && !refresh.IsDisposed)
                         refresh.BeginInvoke((Action)(() =>
                         {
