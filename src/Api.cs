@@ -45,7 +45,7 @@ namespace DalriBex.Catering
         public static JObject PostRaw(string path, object body, int timeoutMs = 20000)
         {
             JObject b = body == null ? new JObject() : JObject.FromObject(body);
-            if (ShopId > 0 && b["shop_id"] == null) b["shop_id"] = (JToken)ShopId;
+            if (ShopId > 0 && b["shop_id"] == null) b["shop_id"] = ShopId;
 
             string url = BaseUrl + PLATFORM + path;
             string text = Send(url, JSON, b.ToString(Formatting.None), timeoutMs);
@@ -604,7 +604,7 @@ namespace DalriBex.Catering
                 bool paid = J.Bool(d, "paid", false);
                 long oid = J.Long(d, "order_id");
                 if (paying) { r.State = PayState.Paying; return r; }
-                if (remSt.Length > 0 && r.RemainAmount > (decimal)0.005)
+                if (remSt.Length > 0 && r.RemainAmount > 0.005m)
                 {
                     if (oid > 0 || paidSt.Length > 0)
                     { r.State = PayState.Partial; return r; }
@@ -616,7 +616,7 @@ namespace DalriBex.Catering
 
             // "inprocess" and "userpaying" both mean: keep polling - never as failures.
             string low = msg.ToLowerInvariant();
-            bool picking = low.Contains("inprocess") || low.Contains("userpaying");
+            bool stillPaying = low.Contains("inprocess") || low.Contains("userpaying");
 
             // A failed scan pay can carry the out_trade_no JSON *string* in its code field.
             r.OutTradeNo = J.Str(root, "out_trade_no");
@@ -638,7 +638,7 @@ namespace DalriBex.Catering
                     r.OrderSn = cs;
             }
 
-            if (r.OutTradeNo.Length > 0 && (picking || (code != null && code.Type == JTokenType.String)))
+            if (r.OutTradeNo.Length > 0 && (stillPaying || (code != null && code.Type == JTokenType.String)))
             {
                 r.State = PayState.Paying;
                 r.Message = msg;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
-using DalriBex;
 
 namespace DalriBex.Catering
 {
@@ -134,7 +133,7 @@ namespace DalriBex.Catering
                 if (weightBox != null && manual) weightBox.Box.Focus();
                 else if (remarkBox != null) { ActiveControl = null; }   // Field stays a tap away.
             };
-            Refresh2();
+            RefreshPicks();
         }
 
         // ---------- defaults and re-priming ----------
@@ -208,7 +207,7 @@ namespace DalriBex.Catering
             b.Text = text;
             b.Hint = sub;
             b.Font = Theme.FontOf(11f, FontStyle.Bold);
-            b.Click += delegate { click(); Refresh2(); };
+            b.Click += delegate { click(); RefreshPicks(); };
             chips.Add(new KeyValuePair<FlatButton, Func<bool>>(b, on));
             return b;
         }
@@ -237,7 +236,7 @@ namespace DalriBex.Catering
                     manual = true;
                     decimal v = Money.Parse(weightBox.Text);
                     grams = Weights.ToGrams(v, unit);
-                    Refresh2();
+                    RefreshPicks();
                 };
                 scroll.Controls.Add(weightBox);
 
@@ -313,7 +312,7 @@ namespace DalriBex.Catering
                 var minus = new FlatButton();
                 minus.Glyph = "minus"; minus.Text = "";
                 minus.SetBounds(8, y, 56, 48);
-                minus.Click += delegate { if (qty > 1) qty--; Refresh2(); };
+                minus.Click += delegate { if (qty > 1) qty--; RefreshPicks(); };
 
                 qtyLabel = Ui.Label("1", 16f, FontStyle.Bold, Theme.Ink);
                 qtyLabel.TextAlign = ContentAlignment.MiddleCenter;
@@ -322,7 +321,7 @@ namespace DalriBex.Catering
                 var plus = new FlatButton();
                 plus.Glyph = "plus"; plus.Text = "";
                 plus.SetBounds(156, y, 56, 48);
-                plus.Click += delegate { if (qty < 999) qty++; Refresh2(); };
+                plus.Click += delegate { if (qty < 999) qty++; RefreshPicks(); };
 
                 scroll.Controls.Add(minus);
                 scroll.Controls.Add(qtyLabel);
@@ -393,7 +392,7 @@ namespace DalriBex.Catering
 
             grams = g;
             SetWeightText();
-            Refresh2();
+            RefreshPicks();
         }
 
         // ---------- commit ----------
@@ -449,7 +448,7 @@ namespace DalriBex.Catering
             return "";
         }
 
-        private void Refresh2()
+        private void RefreshPicks()
         {
             foreach (var c in chips) c.Key.Selected = c.Value();
             if (qtyLabel != null) qtyLabel.Text = qty.ToString(CultureInfo.InvariantCulture);

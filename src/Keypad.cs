@@ -11,7 +11,7 @@ namespace DalriBex.Catering
     {
         public event Action<string> Pressed;
 
-        static readonly string[] Keys9 = { "7", "8", "9", "4", "5", "6", "1", "2", "3", ".", "0", "<" };
+        static readonly string[] KeyLabels = { "7", "8", "9", "4", "5", "6", "1", "2", "3", ".", "0", "<" };
 
         int hover = -1, down = -1;
 
@@ -31,7 +31,7 @@ namespace DalriBex.Catering
 
         int Hit(Point p)
         {
-            for (int i = 0; i < Keys9.Length; i++) { if (Cell(i).Contains(p)) { return i; } }
+            for (int i = 0; i < KeyLabels.Length; i++) { if (Cell(i).Contains(p)) { return i; } }
             return -1;
         }
 
@@ -64,7 +64,7 @@ namespace DalriBex.Catering
             bool fire = hit >= 0 && hit == down;
             down = -1;
             Invalidate();
-            if (fire && Pressed != null) { Pressed(Keys9[hit]); }
+            if (fire && Pressed != null) { Pressed(KeyLabels[hit]); }
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -73,18 +73,18 @@ namespace DalriBex.Catering
             g.Clear(Ui.BackOf(Parent));
             using (var f = Theme.FontOf(17f, FontStyle.Bold))
             {
-                for (int i = 0; i < Keys9.Length; i++)
+                for (int i = 0; i < KeyLabels.Length; i++)
                 {
                     Rectangle r = Cell(i);
                     Color fill = i == down ? Theme.Line : i == hover ? Theme.Soft : Theme.Hover;
                     Theme.FillRound(g, fill, Theme.Line, new RectangleF(r.X + 0.5f, r.Y + 0.5f, r.Width - 1, r.Height - 1), 10f);
-                    if (Keys9[i] == "<")
+                    if (KeyLabels[i] == "<")
                     {
                         UiIcons.Draw(g, "left", new Rectangle(r.X + r.Width / 2 - S(11), r.Y + r.Height / 2 - S(11), S(22), S(22)), Theme.Ink2);
                     }
                     else
                     {
-                        Theme.Text(g, Keys9[i], f, Theme.Ink, r, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                        Theme.Text(g, KeyLabels[i], f, Theme.Ink, r, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                     }
                 }
             }

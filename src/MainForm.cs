@@ -185,24 +185,23 @@ namespace DalriBex.Catering
 
             // 右侧时钟 —— 日期在上、时间在下。
             int cw = S(96);
-            int codH = S(40);
-            int codY = (h - codH) / 2;
-            int half = codH / 2;
-            clockDate.SetBounds(right - cw, codY, cw, half);
-            clockTime.SetBounds(right - cw, codY + half, cw, codH - half);
+            int clockH = S(40);
+            int clockY = (h - clockH) / 2;
+            int half = clockH / 2;
+            clockDate.SetBounds(right - cw, clockY, cw, half);
+            clockTime.SetBounds(right - cw, clockY + half, cw, clockH - half);
             right = right - cw - S(16);
 
             int navW = S(198);
             nav.SetBounds(right - navW, (h - S(40)) / 2, navW, S(40));
             right = nav.Left - S(16);
 
-            int rightEnd = right;
-            int contentLeft = rightEnd;
+            int contentLeft = right;
             if (floorStatus.Visible) {
-                int chipsLeft = textLeft + S(248), chipsAvail = rightEnd - chipsLeft;
+                int chipsLeft = textLeft + S(248), chipsAvail = right - chipsLeft;
                 int chipsW = Math.Min(S(460), Math.Max(S(280), chipsAvail));
-                int chipsX = rightEnd - chipsW;
-                if (chipsX < chipsLeft) { chipsX = chipsLeft; chipsW = Math.Max(S(200), rightEnd - chipsX); }
+                int chipsX = right - chipsW;
+                if (chipsX < chipsLeft) { chipsX = chipsLeft; chipsW = Math.Max(S(200), right - chipsX); }
                 floorStatus.SetBounds(chipsX, (h - S(40)) / 2, chipsW, S(40));
                 contentLeft = chipsX - S(16);
             }
@@ -277,7 +276,7 @@ namespace DalriBex.Catering
 
         static bool HidesMainTopBar(Control view)
         {
-            return (view as OrderView) != null || (view as CheckoutView) != null;
+            return view is OrderView || view is CheckoutView;
         }
 
         void ShowView(Control view)
@@ -288,8 +287,8 @@ namespace DalriBex.Catering
             current = view;
             // 点单/结账塞满全屏，主顶栏不能还躺在那儿。
             SetTopBarVisible(!HidesMainTopBar(view));
-            SetFloorStatusVisible(view == (Control)Floor);
-            SetRefreshVisible(view == (Control)Floor);
+            SetFloorStatusVisible(view == Floor);
+            SetRefreshVisible(view == Floor);
             view.Visible = true;
             view.BringToFront();
             ((IView)view).Activate();
@@ -302,7 +301,7 @@ namespace DalriBex.Catering
             nav.SetQuiet(0);
             nav.Visible = true;
             SetTopBarVisible(true);
-            if (current == (Control)Floor)
+            if (current == Floor)
             {
                 SetFloorStatusVisible(true);
                 SetRefreshVisible(true);
@@ -339,7 +338,7 @@ namespace DalriBex.Catering
             nav.Visible = false;
             SetTopBarVisible(false);
             Order.Open(visit);
-            if (current == (Control)Order) Order.Activate(); else ShowView(Order);
+            if (current == Order) Order.Activate(); else ShowView(Order);
         }
 
         public void ShowCheckout(Visit visit)
@@ -347,7 +346,7 @@ namespace DalriBex.Catering
             nav.Visible = false;
             SetTopBarVisible(false);
             Checkout.Open(visit);
-            if (current == (Control)Checkout) Checkout.Activate(); else ShowView(Checkout);
+            if (current == Checkout) Checkout.Activate(); else ShowView(Checkout);
         }
 
         public void Flash(string text, bool danger) { toast.Show(text, danger); }
@@ -378,8 +377,8 @@ namespace DalriBex.Catering
                 { Logout(); return; }
             }
             ApplyChrome();
-            if (current == (Control)Floor) Floor.Reload();
-            if (current == (Control)Order) Order.Repaint();
+            if (current == Floor) Floor.Reload();
+            if (current == Order) Order.Repaint();
         }
 
         void OnExpired()

@@ -36,7 +36,6 @@ namespace DalriBex.Catering
         // Column count for a width, from the menu columns setting (2..6).
         public static int ColumnCount(int width, float scale, int menuColumns)
         {
-            int gap = GapOf(scale);
             int want = Math.Max(2, Math.Min(6, menuColumns));
             // Never so narrow that a tile is unreadable.
             int fit = width / Math.Max(1, Sx(124, scale));
@@ -110,11 +109,6 @@ namespace DalriBex.Catering
                 return -1;
             }
             return i;
-        }
-
-        protected override void OnMouseDown(MouseEventArgs e)
-        {
-            base.OnMouseDown(e);
         }
 
         protected override void OnMouseMove(MouseEventArgs e)

@@ -121,10 +121,10 @@ namespace DalriBex.Catering
             {
                 int offset = dataStart + i * 2;
                 int v = (short)(copy[offset] | copy[offset + 1] << 8);
-                int scaled = (int)(v * gainPercent / 100);
+                int scaled = v * gainPercent / 100;
                 if (i >= samples - tail) scaled = 0; // end = 0, no end-pop
-                if (scaled > 32767) scaled = 32767;
-                if (scaled < -32768) scaled = -32768;
+                if (scaled > short.MaxValue) scaled = short.MaxValue;
+                if (scaled < short.MinValue) scaled = short.MinValue;
                 copy[offset] = (byte)(scaled & 0xFF);
                 copy[offset + 1] = (byte)((scaled >> 8) & 0xFF);
             }
