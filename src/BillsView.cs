@@ -145,7 +145,7 @@ namespace DalriBex.Catering
             var today = DateTime.Today;
             string stamp = day == today ? Lang.L("今天", "今日", "Today")
                 : day == today.AddDays(-1) ? Lang.L("昨天", "琴日", "Yesterday")
-                : day.ToString("ddd", new CultureInfo(Lang.Current == "en" ? "en-US" : "zh-CN"));
+                : day.ToString("ddd", new CultureInfo(Lang.Current == Lang.En ? "en-US" : "zh-CN"));
             dayBtn.Text = day.ToString("yyyy-MM-dd") + "  " + stamp;
             nextBtn.Enabled = day < today;
         }

@@ -111,7 +111,7 @@ namespace DalriBex.Catering
         private readonly FlatButton closeButton = new FlatButton();
         private readonly Segmented langs;
 
-        private static readonly string[] LangCodes = { "zh-CN", "zh-HK", "en" };
+        private static readonly string[] LangCodes = { Lang.ZhCN, Lang.ZhHK, Lang.En };
         private bool picking;
         private bool busy;
         private List<ShopInfo> shops = new List<ShopInfo>();
@@ -185,7 +185,7 @@ namespace DalriBex.Catering
             closeButton.Click += delegate { DialogResult = DialogResult.Cancel; Close(); };
 
             string code = AppState.Device.Language;
-            int li = Array.IndexOf(LangCodes, string.IsNullOrEmpty(code) ? "zh-CN" : code);
+            int li = Array.IndexOf(LangCodes, string.IsNullOrEmpty(code) ? Lang.ZhCN : code);
             langs = new Segmented(new string[] { "简体中文", "繁體中文", "English" }, Math.Max(0, li));
             langs.Changed += delegate(int i)
             {

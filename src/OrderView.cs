@@ -383,7 +383,7 @@ namespace DalriBex.Catering
             if (visit == null || loadingLines) return;
             loadingLines = true;
             long sid = visit.SessionId;
-            Bg.Run<List<OrderLine>>(this, delegate { return Api.OrderLines(sid); }, delegate(List<OrderLine> list)
+            Bg.Run(this, delegate { return Api.OrderLines(sid); }, delegate(List<OrderLine> list)
             {
                 loadingLines = false;
                 if (visit == null || visit.SessionId != sid) { LoadLines(); return; }   // another table opened meanwhile: load its lines now
@@ -485,7 +485,7 @@ namespace DalriBex.Catering
             OnDish(exact);
         }
 
-        void Changed(string reveal)
+        void CartChanged(string reveal)
         {
             sendKey = null;   // the cart changed: the next Send is a new order
             RefreshCart(reveal);
@@ -533,20 +533,20 @@ namespace DalriBex.Catering
                 {
                     if (dlg.ShowDialog(FindForm()) != DialogResult.OK || dlg.Result == null) return;
                     CartItem merged = CartMath.Merge(cart, dlg.Result);
-                    Changed(merged.Key);
+                    CartChanged(merged.Key);
                 }
                 return;
             }
 
             CartItem plain = CartMath.Merge(cart, CartMath.Build(d, null, null, 1, 0, d.Unit, null, ""));
-            Changed(plain.Key);
+            CartChanged(plain.Key);
         }
 
         void StepItem(CartItem item, int delta)
         {
             item.Qty += delta;
             if (item.Qty <= 0) cart.Remove(item);
-            Changed(item.Qty > 0 ? item.Key : null);
+            CartChanged(item.Qty > 0 ? item.Key : null);
         }
 
         void EditItem(CartItem item)
@@ -559,7 +559,7 @@ namespace DalriBex.Catering
                 int at = cart.IndexOf(item);
                 if (at < 0) return;
                 cart.RemoveAt(at);
-                if (dlg.Removed) { Changed(null); return; }
+                if (dlg.Removed) { CartChanged(null); return; }
 
                 CartItem replacement = dlg.Result;
                 foreach (CartItem existing in cart)
@@ -567,12 +567,12 @@ namespace DalriBex.Catering
                     if (!replacement.Weighted && existing.Key == replacement.Key)
                     {
                         existing.Qty += replacement.Qty;
-                        Changed(existing.Key);
+                        CartChanged(existing.Key);
                         return;
                     }
                 }
                 cart.Insert(Math.Min(at, cart.Count), replacement);
-                Changed(replacement.Key);
+                CartChanged(replacement.Key);
             }
         }
 
@@ -581,7 +581,7 @@ namespace DalriBex.Catering
             if (cart.Count == 0) return;
             if (!Ui.Confirm(FindForm(), Lang.L("清空待下单的菜品？", "清空待落單嘅菜品？", "Remove all new items?"), true)) return;
             cart.Clear();
-            Changed(null);
+            CartChanged(null);
         }
 
         void AddTemp()
@@ -591,11 +591,11 @@ namespace DalriBex.Catering
             int qty;
             if (!TempDishDialog.Ask(FindForm(), out name, out price, out qty)) return;
             tempBtn.Enabled = false;
-            Bg.Run<Dish>(this, delegate { return Api.TempDish(name, price, qty); }, delegate(Dish d)
+            Bg.Run(this, delegate { return Api.TempDish(name, price, qty); }, delegate(Dish d)
             {
                 tempBtn.Enabled = true;
                 CartItem merged = CartMath.Merge(cart, CartMath.Build(d, null, null, qty, 0, "", null, ""));
-                Changed(merged.Key);
+                CartChanged(merged.Key);
             }, delegate(Exception ex)
             {
                 tempBtn.Enabled = true;
@@ -758,7 +758,7 @@ namespace DalriBex.Catering
                 if (dlg.ShowDialog(FindForm()) != DialogResult.OK || dlg.Picked == null) return;
                 Member m = dlg.Picked;
                 Visit v = visit;
-                Bg.Run<Member>(this, delegate { return Api.BindMember(v.SessionId, m); }, delegate(Member saved)
+                Bg.Run(this, delegate { return Api.BindMember(v.SessionId, m); }, delegate(Member saved)
                 {
                     v.Member = saved;
                     ApplyHeader();
@@ -833,7 +833,7 @@ namespace DalriBex.Catering
             if (visit == null) return;
             Visit v = visit;
             preBtn.Enabled = false;
-            Bg.Run<CheckoutPreview>(this, delegate { return Api.Preview(v.SessionId); }, delegate(CheckoutPreview p)
+            Bg.Run(this, delegate { return Api.Preview(v.SessionId); }, delegate(CheckoutPreview p)
             {
                 preBtn.Enabled = true;
                 TicketDoc doc = CheckoutView.DocFromPreview(v, p, Lang.L("预结单", "預結單", "PRE-BILL"));

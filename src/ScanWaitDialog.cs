@@ -40,7 +40,7 @@ namespace DalriBex.Catering
 
             timer.Interval = 2000;
             timer.Tick += delegate { Query(); };
-            Shown += delegate { Tick(); timer.Start(); };
+            Shown += delegate { ShowCountdown(); timer.Start(); };
             FormClosing += delegate(object s, FormClosingEventArgs e) { if (!done) e.Cancel = true; };
             FormClosed += delegate { timer.Stop(); };
         }
@@ -51,7 +51,7 @@ namespace DalriBex.Catering
             base.OnKeyDown(e);
         }
 
-        void Tick()
+        void ShowCountdown()
         {
             status.Text = Lang.L("正在确认… ", "正在確認… ", "Checking… ")
                 + Math.Max(0, 60 - tries * 2).ToString() + "s";
@@ -69,7 +69,7 @@ namespace DalriBex.Catering
                 return;
             }
             tries++;
-            Tick();
+            ShowCountdown();
             querying = true;
             string ch = Channel;
             Bg.Run(this, delegate { return Api.QueryScan(ch, pending.OutTradeNo, pending.OrderSn); },

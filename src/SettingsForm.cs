@@ -15,7 +15,7 @@ namespace DalriBex.Catering
         private static readonly int[] Columns = { 3, 4, 5, 6 };
         private static readonly string[] Langs =
         {
-            "zh-CN", "zh-HK", "en"
+            Lang.ZhCN, Lang.ZhHK, Lang.En
         };
 
         private const int W = 700;
@@ -152,7 +152,7 @@ namespace DalriBex.Catering
             FormClosed += (a, b) => { timer.Stop(); timer.Dispose(); };
 
             AddAction(Lang.L("保存", "儲存", "Save"), Tone.Primary, Save);
-            AddAction(DalriBex.Catering.Lang.T("cancel"), Tone.Secondary, null).DialogResult = DialogResult.Cancel;
+            AddAction(Lang.T("cancel"), Tone.Secondary, null).DialogResult = DialogResult.Cancel;
         }
 
         private void Section(string text)

@@ -12,8 +12,8 @@ namespace DalriBex.Catering
     {
         public event Action<TableCard> Picked;
 
-        public System.Collections.Generic.List<TableCard> Items = new System.Collections.Generic.List<TableCard>();
-        public string @Empty = "";
+        public List<TableCard> Items = new List<TableCard>();
+        public string Empty = "";
 
         private int hover = -1;
         private int pressed = -1;
@@ -51,9 +51,9 @@ namespace DalriBex.Catering
 
         private int CardH { get { return S(136); } }
 
-        public void SetItems(System.Collections.Generic.List<TableCard> items)
+        public void SetItems(List<TableCard> items)
         {
-            Items = items ?? new System.Collections.Generic.List<TableCard>();
+            Items = items ?? new List<TableCard>();
             hover = -1;
             Invalidate();
         }

@@ -158,11 +158,11 @@ namespace DalriBex.Catering
 
             public Sheet(Graphics g, int width) { this.g = g; this.width = width - Margin * 2; }
 
-            Font F(int px, FontStyle style) { return new Font(Theme.Family, px, style, GraphicsUnit.Pixel); }
+            Font PixelFont(int px, FontStyle style) { return new Font(Theme.Family, px, style, GraphicsUnit.Pixel); }
 
             public void Center(string text, int px, FontStyle style)
             {
-                using (Font f = F(px, style))
+                using (Font f = PixelFont(px, style))
                 using (var fmt = new StringFormat { Alignment = StringAlignment.Center })
                 {
                     SizeF need = g.MeasureString(text, f, width);
@@ -173,7 +173,7 @@ namespace DalriBex.Catering
 
             public void Wrap(string text, int px, FontStyle style, int indent)
             {
-                using (Font f = F(px, style))
+                using (Font f = PixelFont(px, style))
                 {
                     SizeF need = g.MeasureString(text, f, width - indent);
                     if (Draw) g.DrawString(text, f, Brushes.Black, new RectangleF(Margin + indent, Y, width - indent, need.Height + 2));
@@ -184,7 +184,7 @@ namespace DalriBex.Catering
             /// <summary>Left text wrapped beside a right-aligned value; a value too wide to sit beside it goes under it.</summary>
             public void Pair(string left, string right, int px, FontStyle style = FontStyle.Regular)
             {
-                using (Font f = F(px, style))
+                using (Font f = PixelFont(px, style))
                 using (var fmt = new StringFormat { Alignment = StringAlignment.Far })
                 {
                     float rw = g.MeasureString(right ?? "", f).Width;
@@ -203,7 +203,7 @@ namespace DalriBex.Catering
             /// <summary>White text on a black band, for what the kitchen must not miss.</summary>
             public void Banner(string text)
             {
-                using (Font f = F(30, FontStyle.Bold))
+                using (Font f = PixelFont(30, FontStyle.Bold))
                 using (var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                 {
                     int h = f.Height + 16;
