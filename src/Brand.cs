@@ -6,19 +6,19 @@ namespace DalriBex.Catering
     {
         static Image colorCached;
         static Image whiteCached;
-        static System.Drawing.Icon appIconCached;
+        static Icon appIconCached;
 
         /// <summary>The icon of the running .exe, extracted once and cached. Null if extraction fails.</summary>
-        public static System.Drawing.Icon AppIcon()
+        public static Icon AppIcon()
         {
             if (appIconCached != null) { return appIconCached; }
             try
             {
                 string exe = System.Windows.Forms.Application.ExecutablePath;
                 if (string.IsNullOrEmpty(exe)) { return null; }
-                using (System.Drawing.Icon extracted = System.Drawing.Icon.ExtractAssociatedIcon(exe))
+                using (Icon extracted = Icon.ExtractAssociatedIcon(exe))
                 {
-                    if (extracted != null) { appIconCached = (System.Drawing.Icon)extracted.Clone(); }
+                    if (extracted != null) { appIconCached = (Icon)extracted.Clone(); }
                 }
             }
             catch (System.Exception ex) { AppState.Log("icon " + ex.Message); }
@@ -29,7 +29,7 @@ namespace DalriBex.Catering
         public static void ApplyFormIcon(System.Windows.Forms.Form form)
         {
             if (form == null) { return; }
-            try { System.Drawing.Icon icon = AppIcon(); if (icon != null) { form.Icon = icon; } }
+            try { Icon icon = AppIcon(); if (icon != null) { form.Icon = icon; } }
             catch (System.Exception ex) { AppState.Log("icon " + ex.Message); }
         }
 
